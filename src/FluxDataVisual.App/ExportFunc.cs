@@ -9,8 +9,6 @@ using FluxDataLoader;
 using LidarWare.Tools;
 using AVORS.DataVisualBuilder;
 using Flux.DSP;
-using AVORS.DataQueryFramework.WindData;
-using AVORS.DataQueryFramework.ComputeLayerData;
 
 namespace FluxDataVisual.App
 {

@@ -466,8 +466,8 @@ namespace FluxDataVisual.App
                 NewProject.DataEndTime = dtEnd;
                 NewProject.Comment = comment;
 
-                NewProject.UseDefaultAlgrithmParam = true;
-                NewProject.DefaultAlgrithmParam = pmtComputingParams;
+                NewProject.UseDefaultAlgrithmParams = true;
+                NewProject.DefaultAlgrithmParams = pmtComputingParams;
 
                 NewProject.CreateNewProject();
 

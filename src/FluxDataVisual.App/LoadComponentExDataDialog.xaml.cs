@@ -1,4 +1,3 @@
-using AutoUpdateInterface;
 using ComponentExMX;
 using Flux.DAU.Data;
 using FluxDataLoader;
@@ -61,9 +60,9 @@ namespace FluxDataVisual.App
             mxClient.FLXServiceURL = FluxDataVisual.App.Properties.Settings.Default.FluxCloudServer;
             dlg.MXClient = mxClient;
             if (mxClient.CheckIDInfo())
-                dlg.InitReason = LoginResult.Success;
+                dlg.InitReason = LoginResult.LoginSuccess;
             else
-                dlg.InitReason = LoginResult.NoIDInfo;
+                dlg.InitReason = LoginResult.UserPasswordError;
             var ret = dlg.ShowDialog();
             if (ret == true)
             {
@@ -197,7 +196,7 @@ namespace FluxDataVisual.App
             {
                 AddMessage("连接颗粒物激光雷达云端 ... ");
                 var ret = mp.ConnectPMT();
-                if (ret == LoginResult.PMTSuccess)
+                if (ret == LoginResult.PMTLoginSuccess)
                 {
                     AddMessage("成功。 ");
                     AddMessage(string.Format("请求设备 < {0} > ... ", pmtName));
@@ -254,11 +253,11 @@ namespace FluxDataVisual.App
                 {
                     switch (ret)
                     {
-                        case LoginResult.Timeout:
+                        case LoginResult.TimeOut:
                             AddMessage("失败，网络超时。 ");
                             break;
-                        case LoginResult.NoIDInfo:
-                        case LoginResult.WrongPMTIDInfo:
+                        case LoginResult.UserPasswordError:
+                        case LoginResult.PMTPasswordError:
                             AddMessage("登录失败，请检查用户名和密码。 ");
                             break;
                     }
@@ -311,7 +310,7 @@ namespace FluxDataVisual.App
                 {
                     AddMessage("连接通量激光云端 ... ");
                     var ret = mp.ConnectFLX();
-                    if (ret == LoginResult.FLXSuccess)
+                    if (ret == LoginResult.FLXLoginSuccess)
                     {
                         AddMessage("成功。 ");
                         AddMessage(string.Format("请求设备 < {0} > ... ", fluxName));
@@ -364,11 +363,11 @@ namespace FluxDataVisual.App
                     {
                         switch (ret)
                         {
-                            case LoginResult.Timeout:
+                            case LoginResult.TimeOut:
                                 AddMessage("失败，网络超时。 ");
                                 break;
-                            case LoginResult.NoIDInfo:
-                            case LoginResult.WrongFLXIDInfo:
+                            case LoginResult.UserPasswordError:
+                            case LoginResult.FLXPasswordError:
                                 AddMessage("登录失败，请检查用户名和密码。 ");
                                 break;
                         }
@@ -427,8 +426,8 @@ namespace FluxDataVisual.App
                 NewProject.DataBeginTime = dtBegin;
                 NewProject.DataEndTime = dtEnd;
                 NewProject.Comment = comment;
-                NewProject.UseDefaultAlgrithmParam = true;
-                NewProject.DefaultAlgrithmParam = pmtComputingParams;
+                NewProject.UseDefaultAlgrithmParams = true;
+                NewProject.DefaultAlgrithmParams = pmtComputingParams;
                 NewProject.CreateNewProject();
                 
                 var totalSeconds = (dtEnd - dtBegin).TotalSeconds;

@@ -104,9 +104,9 @@ namespace FluxDataVisual.App
             pmxProxy.WDCServiceURL = FluxDataVisual.App.Properties.Settings.Default.WindCloudServer;
             dlg.MXClient = pmxProxy;
             if (pmxProxy.CheckIDInfo())
-                dlg.InitReason = ComponentMX.LoginResult.OK;
+                dlg.InitReason = ComponentMX.LoginResult.None;
             else
-                dlg.InitReason = ComponentMX.LoginResult.Logout;
+                dlg.InitReason = ComponentMX.LoginResult.LoginFailed;
 
             if (dlg.ShowDialog() == true)
             {
@@ -315,11 +315,11 @@ namespace FluxDataVisual.App
                 {
                     switch (result)
                     {
-                        case ComponentMX.LoginResult.Timeout:
+                        case ComponentMX.LoginResult.TimeOut:
                             AddMessage("失败，网络超时。 ");
                             break;
-                        case ComponentMX.LoginResult.OutofDate:
-                        case ComponentMX.LoginResult.Logout:
+                        case ComponentMX.LoginResult.UserPasswordError:
+                        case ComponentMX.LoginResult.LoginFailed:
                             AddMessage("登录失败，请检查用户名和密码。 ");
                             break;
                     }

@@ -63,7 +63,7 @@ namespace FluxDataVisual.App
         private Algrithm[] NoneDignostic = new Algrithm[]
         {
             (Algrithm)16384, (Algrithm)32768, (Algrithm)1, (Algrithm)2, (Algrithm)64, (Algrithm)1024, (Algrithm)8,
-            (Algrithm)16, (Algrithm)4, (Algrithm)1048576, (Algrithm)2048, Algrithm.PBL, Algrithm.Cloudfilter, Algrithm.OpticalDepth,
+            (Algrithm)16, (Algrithm)4, (Algrithm)1048576, (Algrithm)2048, Algrithm.PBL, Algrithm.Cloudbase, Algrithm.AOD,
         };
         #endregion
 
@@ -232,7 +232,7 @@ namespace FluxDataVisual.App
             { ServiceURL = Properties.Settings.Default.FluxCloudServer };
 
             LoginResult result = mx.Connect();
-            if (result != LoginResult.SUCCESS) return;//云端数据导出需要登录
+            if (result != LoginResult.Success) return;//云端数据导出需要登录
 
             if (mx.Client.AccessLidar(devName, 1) == null) return;
 
@@ -414,13 +414,13 @@ namespace FluxDataVisual.App
                                             using (StreamWriter sw = new StreamWriter(filePath, false, Encoding.GetEncoding("GB2312")))
                                             {
                                                 //光学厚度的标题
-                                                if (alg == Algrithm.OpticalDepth)
+                                                if (alg == Algrithm.AOD)
                                                     sw.WriteLine(optDepthHeader);
                                                 //PBL的标题
                                                 else if (alg == Algrithm.PBL)
                                                     sw.WriteLine(PBLHeader);
                                                 //cloud的标题
-                                                else if (alg == Algrithm.Cloudfilter)
+                                                else if (alg == Algrithm.Cloudbase)
                                                     sw.WriteLine(cloudHeader);
                                                 //NonDignostic的标题
                                                 else
@@ -642,13 +642,13 @@ namespace FluxDataVisual.App
                                         using (StreamWriter sw = new StreamWriter(filePath, false, Encoding.GetEncoding("GB2312")))
                                         {
                                             //光学厚度的标题
-                                            if (alg == Algrithm.OpticalDepth)
+                                            if (alg == Algrithm.AOD)
                                                 sw.WriteLine(optDepthHeader);
                                             //PBL的标题
                                             else if (alg == Algrithm.PBL)
                                                 sw.WriteLine(PBLHeader);
                                             //cloud的标题
-                                            else if (alg == Algrithm.Cloudfilter)
+                                            else if (alg == Algrithm.Cloudbase)
                                                 sw.WriteLine(cloudHeader);
                                             //NonDignostic的标题
                                             else
@@ -776,13 +776,13 @@ namespace FluxDataVisual.App
                                         using (StreamWriter sw = new StreamWriter(filePath, false, Encoding.GetEncoding("GB2312")))
                                         {
                                             //光学厚度的标题
-                                            if (alg == Algrithm.OpticalDepth)
+                                            if (alg == Algrithm.AOD)
                                                 sw.WriteLine(optDepthHeader);
                                             //PBL的标题
                                             else if (alg == Algrithm.PBL)
                                                 sw.WriteLine(PBLHeader);
                                             //cloud的标题
-                                            else if (alg == Algrithm.Cloudfilter)
+                                            else if (alg == Algrithm.Cloudbase)
                                                 sw.WriteLine(cloudHeader);
                                             //NonDignostic的标题
                                             else
@@ -885,11 +885,11 @@ namespace FluxDataVisual.App
 
             if (mx.CheckIDInfo())
             {
-                loginDlg.InitReason = LoginResult.SUCCESS;
+                loginDlg.InitReason = LoginResult.Success;
             }
             else
             {
-                loginDlg.InitReason = LoginResult.UNRECOGNIZED_USER_ID;
+                loginDlg.InitReason = LoginResult.ParamsError;
             }
 
 

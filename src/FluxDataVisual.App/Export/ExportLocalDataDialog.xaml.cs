@@ -9,7 +9,7 @@ using AVORS.DataVisualBuilder;
 using FluxDAUClient;
 using Microsoft.Win32;
 using Flux.DAU.Data;
-using DaldaRen.Tools;
+using LidarWare.Tools;
 using System.Diagnostics;
 using Flux.Data;
 using ComponentMX;
@@ -31,20 +31,20 @@ namespace FluxDataVisual.App
         FluxDAUClient.FluxDAUProxy _client;
         private Algrithm[] NoneDignostic = new Algrithm[]
             {
-                DaldaRen.Tools.Algrithm.ValuableDataRatio,
-                DaldaRen.Tools.Algrithm.ValuableSNREvolution,
-                DaldaRen.Tools.Algrithm.N2SNRRatio,
-                DaldaRen.Tools.Algrithm.ODRatio,
-                Algrithm.BLH,
-                DaldaRen.Tools.Algrithm.ACArea,
-                DaldaRen.Tools.Algrithm.ACSNRRatio,
-                Algrithm.PMConcNoise,
-                Algrithm.PMAAODEvolution,
-                Algrithm.PMPMConcEvolution,
-                Algrithm.TravelledDistance,
+                LidarWare.Tools.Algrithm.PM2Dot5,
+                LidarWare.Tools.Algrithm.Visibility,
+                LidarWare.Tools.Algrithm.PR2Quasi,
+                LidarWare.Tools.Algrithm.PR2SolarS,
+                Algrithm.ExtDust,
+                LidarWare.Tools.Algrithm.ExtSpherical,
+                LidarWare.Tools.Algrithm.PM10,
+                Algrithm.ExtAerosol,
+                Algrithm.DPR,
+                Algrithm.TotalPRDerivative,
+                Algrithm.BackScattering,
                 Algrithm.PBL,
-                Algrithm.CloudLayer,
-                DaldaRen.Tools.Algrithm.ODEvolution
+                Algrithm.Cloudbase,
+                LidarWare.Tools.Algrithm.AOD
             };
         private ExtMethod _extMethod = ExtMethod.Combine;
         /// <summary>
@@ -270,8 +270,8 @@ namespace FluxDataVisual.App
                             string Line = sb.ToString();
                             Line = Line.Substring(0, Line.Length - 1);
 
-                            var values = Enum.GetValues(typeof(DaldaRen.Tools.Algrithm));
-                            foreach (DaldaRen.Tools.Algrithm alg in values)
+                            var values = Enum.GetValues(typeof(LidarWare.Tools.Algrithm));
+                            foreach (LidarWare.Tools.Algrithm alg in values)
                             {
                                 if ((alg & SelectedAlgorithms) != 0)
                                 {
@@ -280,15 +280,15 @@ namespace FluxDataVisual.App
                                     using (StreamWriter w = new StreamWriter(tmpfileName, false, Encoding.GetEncoding("GB2312")))
                                     {
                                         
-                                        if (alg == DaldaRen.Tools.Algrithm.ODEvolution)
+                                        if (alg == LidarWare.Tools.Algrithm.AOD)
                                         {
                                             w.WriteLine(LineOther);
                                         }
-                                        else if (alg == DaldaRen.Tools.Algrithm.PBL)
+                                        else if (alg == LidarWare.Tools.Algrithm.PBL)
                                         {
                                             w.WriteLine(LinePBL);
                                         }
-                                        else if (alg == DaldaRen.Tools.Algrithm.CloudLayer)
+                                        else if (alg == LidarWare.Tools.Algrithm.Cloudbase)
                                         {
                                             w.WriteLine(LineCloudLayer);
                                         }

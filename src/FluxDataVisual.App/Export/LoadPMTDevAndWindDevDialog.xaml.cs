@@ -78,9 +78,9 @@ namespace FluxDataVisual.App
 
             dlg.MXClient = mxClient;
             if (mxClient.CheckIDInfo())
-                dlg.InitReason = ComponentMX.LoginResult.LoadSuccessed;
+                dlg.InitReason = ComponentMX.LoginResult.None;
             else
-                dlg.InitReason = ComponentMX.LoginResult.Logout;
+                dlg.InitReason = ComponentMX.LoginResult.LoginFailed;
 
             bool? result = dlg.ShowDialog();
             if (result == true)
@@ -217,7 +217,7 @@ namespace FluxDataVisual.App
             {
                 AddMessage("连接颗粒物激光雷达云端 ... ");
                 ComponentMX.LoginResult result = mxClient.ConnectPMT();
-                if (result == ComponentMX.LoginResult.PMT_LoginSuccessed)
+                if (result == ComponentMX.LoginResult.Success)
                 {
                     AddMessage("成功");
                     AddMessage(string.Format("请求设备 < {0} > ... ", pmtName));
@@ -274,9 +274,9 @@ namespace FluxDataVisual.App
                 {
                     switch (result)
                     {
-                        case ComponentMX.LoginResult.Net_TimeOut: AddMessage("失败，网络超时。 "); break;
-                        case ComponentMX.LoginResult.Logout:
-                        case ComponentMX.LoginResult.PMT_LoginFailed: AddMessage("登录失败，请检查用户名和密码。 "); break;
+                        case ComponentMX.LoginResult.TimeOut: AddMessage("失败，网络超时。 "); break;
+                        case ComponentMX.LoginResult.LoginFailed:
+                        case ComponentMX.LoginResult.UserPasswordError: AddMessage("登录失败，请检查用户名和密码。 "); break;
                     }
 
                     DownLoadingResult = DownloadingState.Failed;
@@ -322,7 +322,7 @@ namespace FluxDataVisual.App
                 {
                     AddMessage("连接风廓线激光雷达云端 ... ");
                     ComponentMX.LoginResult result = mxClient.ConnectWDC();
-                    if (result == ComponentMX.LoginResult.WDC_LoginSuccessed)
+                    if (result == ComponentMX.LoginResult.WDCSuccess)
                     {
                         AddMessage("成功");
                         AddMessage(string.Format("请求设备 < {0} > ... ", windName));
@@ -379,9 +379,9 @@ namespace FluxDataVisual.App
                     {
                         switch (result)
                         {
-                            case ComponentMX.LoginResult.Net_TimeOut: AddMessage("失败，网络超时。 "); break;
-                            case ComponentMX.LoginResult.Logout:
-                            case ComponentMX.LoginResult.WDC_LoginFailed: AddMessage("登录失败，请检查用户名和密码。 "); break;
+                            case ComponentMX.LoginResult.TimeOut: AddMessage("失败，网络超时。 "); break;
+                            case ComponentMX.LoginResult.LoginFailed:
+                            case ComponentMX.LoginResult.WDCUserPasswordError: AddMessage("登录失败，请检查用户名和密码。 "); break;
                         }
                         DownLoadingResult = DownloadingState.Failed;
                     }
