@@ -1,19 +1,13 @@
 using System.Windows;
 using System.Windows.Controls;
 using LidarWare.Controls.WPF;
-using LidarWare.Controls.Visualization;
 using Flux.DAU.Data;
-using DynamicDataDisplay.DataSources;
-using DynamicDataDisplay.Shapes;
 using LidarWare.Tools;
 using System.Windows.Media.Animation;
 using Microsoft.Win32;
-using AutoUpdateInterface;
 using FluxDataVisual.App;
 using System.Windows.Interop;
-using FluxUI.Common;
 using ComponentExMX;
-using ComponetEx.DSP;
 
 namespace FluxDataVisual.App
 {
@@ -47,18 +41,29 @@ namespace FluxDataVisual.App
 
         private void _mitLoadFromBinFile_Click(object sender, RoutedEventArgs e)
         {
+            LoadPMTDevAndWindFileDialog dlg = new LoadPMTDevAndWindFileDialog();
+            dlg.ShowDialog();
         }
 
         private void _mitExportFluxPart_Click(object sender, RoutedEventArgs e)
         {
+            ExportLocalDataDialog dlg = new ExportLocalDataDialog();
+            dlg.ckbFluxPart.IsChecked = true;
+            dlg.ShowDialog();
         }
 
         private void _mitExportPMTPart_Click(object sender, RoutedEventArgs e)
         {
+            ExportLocalDataDialog dlg = new ExportLocalDataDialog();
+            dlg.ckbPMTPart.IsChecked = true;
+            dlg.ShowDialog();
         }
 
         private void _mitExportWindPart_Click(object sender, RoutedEventArgs e)
         {
+            ExportLocalDataDialog dlg = new ExportLocalDataDialog();
+            dlg.ckbWindPart.IsChecked = true;
+            dlg.ShowDialog();
         }
     }
 }
