@@ -42,6 +42,8 @@ namespace FluxDataVisual.App
         float[] _windSpeed;
         //风的数据
         WindSimpleData[] _windData;
+        //本次求和的高度层数
+        int _levelCount;
 
         bool _isGenerated = false;
         bool _isInProgress = false;
@@ -74,6 +76,7 @@ namespace FluxDataVisual.App
                 Helper.ZeroMe(_windDirection);
             if (_windSpeed != null)
                 Helper.ZeroMe(_windSpeed);
+            _levelCount = 0;
             _isInProgress = true;
         }
         /// <summary>
@@ -86,16 +89,17 @@ namespace FluxDataVisual.App
             {
                 if (!_isInProgress)
                     return;
-                if (_height == null)
+                if (_height == null || _height.Length < wd.Datas.Length)
                 {
-                    _height = new float[wd.Datas.Length];
-                    _avgTimes = new int[wd.Datas.Length];
-                    _fxData = new double[wd.Datas.Length];
-                    _fyData = new double[wd.Datas.Length];
-                    _windDirection = new float[wd.Datas.Length];
-                    _windSpeed = new float[wd.Datas.Length];
+                    Array.Resize(ref _height, wd.Datas.Length);
+                    Array.Resize(ref _avgTimes, wd.Datas.Length);
+                    Array.Resize(ref _fxData, wd.Datas.Length);
+                    Array.Resize(ref _fyData, wd.Datas.Length);
+                    Array.Resize(ref _windDirection, wd.Datas.Length);
+                    Array.Resize(ref _windSpeed, wd.Datas.Length);
                     
                 }
+                _levelCount = Math.Max(_levelCount, wd.Datas.Length);
                 for (int i = 0; i < wd.Datas.Length; i++)
                 {
                     _height[i] = wd.Datas[i].Range;
@@ -119,7 +123,7 @@ namespace FluxDataVisual.App
                 _isInProgress = false;
                 if (_height != null)
                 {
-                    int len = _height.Length;
+                    int len = _levelCount;
                     if (_windData == null || _windData.Length != len)
                         _windData = new WindSimpleData[len];
                     float directi, speed;

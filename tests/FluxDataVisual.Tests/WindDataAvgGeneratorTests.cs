@@ -80,5 +80,23 @@ namespace FluxDataVisual.Tests
             Assert.Equal(4.0, generator.WindData[0].WindSpeed, 3);
             Assert.Equal(270.0, generator.WindData[0].WindDirection, 3);
         }
+
+        [Fact]
+        public void ProfilesOfAnotherLengthKeepTheirOwnLevels()
+        {
+            var generator = Mean(Profile(10, 90), Profile(10, 90, 4, 180));
+
+            Assert.Equal(2, generator.WindData.Length);
+            Assert.Equal(10.0, generator.WindData[0].WindSpeed, 3);
+            Assert.Equal(4.0, generator.WindData[1].WindSpeed, 3);
+            Assert.Equal(100f, generator.WindData[1].Range);
+
+            generator.PrepareToSum();
+            generator.Sum(Profile(6, 0));
+            generator.Generate();
+
+            Assert.Single(generator.WindData);
+            Assert.Equal(6.0, generator.WindData[0].WindSpeed, 3);
+        }
     }
 }
