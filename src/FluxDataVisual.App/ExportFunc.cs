@@ -24,8 +24,8 @@ namespace FluxDataVisual.App
 
         public static void OutputFluxDataWithIntegralMode(string fileName,int range, DateTime acquiredAt, float resFlxPM10, float[] flxPM10, float resFlxPM2dot5, float[] flxPM2dot5)
         {
-            float flxSumPM10 = flxPM10.Take(range / (int)resFlxPM10).Where((float f) => !float.IsNaN(f)).Sum();
-            float flxSumPM2dot5 = flxPM2dot5.Take(range / (int)resFlxPM2dot5).Where((float f) => !float.IsNaN(f)).Sum();
+            float flxSumPM10 = flxPM10.Take((int)(range / resFlxPM10)).Where((float f) => !float.IsNaN(f)).Sum();
+            float flxSumPM2dot5 = flxPM2dot5.Take((int)(range / resFlxPM2dot5)).Where((float f) => !float.IsNaN(f)).Sum();
             using (StreamWriter sw = new StreamWriter(fileName, true, Encoding.GetEncoding("GB2312")))
             {
                 sw.WriteLine(string.Format("{0},{1},{2}", acquiredAt.ToString("yyyy-MM-dd HH:mm:ss"), flxSumPM2dot5, flxSumPM10));

@@ -57,6 +57,17 @@ namespace FluxDataVisual.Tests
         }
 
         [Fact]
+        public void IntegralModeCountsTheLevelsOfAFractionalSpacing()
+        {
+            string file = Path.Combine(_dir, "传输总通量.csv");
+            float[] flx = { 1f, 1f, 1f, 1f, 1f, 1f };
+
+            ExportFunc.OutputFluxDataWithIntegralMode(file, 10, At, 2.5f, flx, 0.5f, flx);
+
+            Assert.Equal(new[] { "2026-12-10 08:30:00,6,4" }, Lines(file));
+        }
+
+        [Fact]
         public void OutputPMTDataWritesOneFileForEachSelectedAlgorithm()
         {
             string folder = Path.Combine(_dir, "out");
