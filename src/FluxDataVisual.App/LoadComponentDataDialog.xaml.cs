@@ -190,7 +190,18 @@ namespace FluxDataVisual.App
                         {
                             List<WindDataBin> windDatas = LoadWindData(windName, dtBegin, dtEnd);
                             if (DownLoadingResult == DownloadingState.Success)
-                                PackageFluxData(projectName, comment, root, pmtID, pmtName, windName, dtBegin, dtEnd, pmtComputingParams, pmtDatas, windDatas);
+                            {
+                                try
+                                {
+                                    PackageFluxData(projectName, comment, root, pmtID, pmtName, windName, dtBegin, dtEnd, pmtComputingParams, pmtDatas, windDatas);
+                                }
+                                catch (System.Exception ex)
+                                {
+                                    AddMessage("发生了异常，组合通量数据失败！");
+                                    DownLoadingResult = DownloadingState.Failed;
+                                    AddMessage(ex.ToString());
+                                }
+                            }
                         }
                         SetButtonState(DownLoadingResult);
 
@@ -413,6 +424,11 @@ namespace FluxDataVisual.App
                         }
                         DownLoadingResult = DownloadingState.Failed;
                     }
+                }
+                else
+                {
+                    AddMessage("登录失败，请检查用户名和密码。 ");
+                    DownLoadingResult = DownloadingState.Failed;
                 }
 
 

@@ -170,7 +170,18 @@ namespace FluxDataVisual.App
                 {
                     List<FluxRawData> fluxDatas = LoadFluxData(fluxName, dtBegin, dtEnd);
                     if (DownLoadingResult == DownloadingState.Success)
-                        PackageFluxData(projectName, comment, root, pmtID, pmtName, fluxName, dtBegin, dtEnd, pmtComputingParams, pmtDatas, fluxDatas);
+                    {
+                        try
+                        {
+                            PackageFluxData(projectName, comment, root, pmtID, pmtName, fluxName, dtBegin, dtEnd, pmtComputingParams, pmtDatas, fluxDatas);
+                        }
+                        catch (Exception ex)
+                        {
+                            AddMessage("发生了异常，组合通量数据失败！");
+                            DownLoadingResult = DownloadingState.Failed;
+                            AddMessage(ex.ToString());
+                        }
+                    }
                 }
 
                 SetButtonState(DownLoadingResult);
@@ -374,6 +385,11 @@ namespace FluxDataVisual.App
 
                         DownLoadingResult = DownloadingState.Failed;
                     }
+                }
+                else
+                {
+                    AddMessage("登录失败，请检查用户名和密码。 ");
+                    DownLoadingResult = DownloadingState.Failed;
                 }
                     
             }

@@ -390,6 +390,11 @@ namespace FluxDataVisual.App
                         DownLoadingResult = DownloadingState.Failed;
                     }
                 }
+                else
+                {
+                    AddMessage("登录失败，请检查用户名和密码。 ");
+                    DownLoadingResult = DownloadingState.Failed;
+                }
             }
             catch (Exception ex)
             {
@@ -489,9 +494,12 @@ namespace FluxDataVisual.App
                 AddMessage(ex.ToString());
             }
             finally{
-                NewProject.ComputeBegin -= OnProjectComputeBegin;
-                NewProject.ComputeEnd -= OnProjectComputeEnd;
-                NewProject.RawDataComputing -= OnProjectRawDataComputed;
+                if (NewProject != null)
+                {
+                    NewProject.ComputeBegin -= OnProjectComputeBegin;
+                    NewProject.ComputeEnd -= OnProjectComputeEnd;
+                    NewProject.RawDataComputing -= OnProjectRawDataComputed;
+                }
                 AddMessage("===<< 结束通量数据组合>>===");
             }
         }

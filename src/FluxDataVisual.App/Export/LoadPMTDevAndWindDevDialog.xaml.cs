@@ -386,6 +386,11 @@ namespace FluxDataVisual.App
                         DownLoadingResult = DownloadingState.Failed;
                     }
                 }
+                else
+                {
+                    AddMessage("登录失败，请检查用户名和密码。 ");
+                    DownLoadingResult = DownloadingState.Failed;
+                }
             }
             catch (Exception ex)
             {
@@ -553,9 +558,12 @@ namespace FluxDataVisual.App
             }
             finally
             {
-                NewProject.ComputeBegin -= new EventHandler(OnProjectComputeBegin);
-                NewProject.ComputeEnd -= new EventHandler(OnProjectComputeEnd);
-                NewProject.RawDataComputing -= new EventHandler(OnProjectRawDataComputed);
+                if (NewProject != null)
+                {
+                    NewProject.ComputeBegin -= new EventHandler(OnProjectComputeBegin);
+                    NewProject.ComputeEnd -= new EventHandler(OnProjectComputeEnd);
+                    NewProject.RawDataComputing -= new EventHandler(OnProjectRawDataComputed);
+                }
                 AddMessage("===<< 结束通量数据组合>>===");
             }
         }
