@@ -169,7 +169,8 @@ namespace FluxDataVisual.App
 
             DateTime dtFrom = dtStartPicker.SelectedDateTime.Value;
             DateTime dtEnd = dtEndPicker.SelectedDateTime.Value;
-            int range = int.Parse(txbRange.Text);
+            int range;
+            if (!int.TryParse(txbRange.Text, out range)) return;
 
             int i;
             bool flag = int.TryParse(txtTimeResolution.Text, out i);
@@ -262,14 +263,14 @@ namespace FluxDataVisual.App
 
                     int numberOfPhoton = 0;
                     DateTime fromTime = DateTime.MinValue;
-                    int count = 1;
+                    int count = 0;
 
                     WindSimpleData[] SumOfPMTWind = null;
                     FluxRawDataEx fluxInfo = null;
                     double[] sumU = null;
                     double[] sumV = null;
 
-                    int fluxWindCount = 1;
+                    int fluxWindCount = 0;
                     bool[] isWindValid = null;
 
                     //获取需要分析的原始数据
@@ -327,6 +328,7 @@ namespace FluxDataVisual.App
                                 {
                                     SumOfPMTWind[t] = new WindSimpleData()
                                     {
+                                        Range = fluxInfo.Wind[t].Range,
                                         WindDirection = float.NaN,
                                         WindSpeed = float.NaN,
                                     };
@@ -341,6 +343,7 @@ namespace FluxDataVisual.App
 
                                     SumOfPMTWind[t] = new WindSimpleData()
                                     {
+                                        Range = fluxInfo.Wind[t].Range,
                                         WindDirection = (float)calWindDir,//风向要大于0
                                         WindSpeed = (float)Math.Sqrt(Math.Pow(sumU[t], 2) + Math.Pow(sumV[t], 2)),
                                     };
@@ -531,7 +534,7 @@ namespace FluxDataVisual.App
                         }
                     }
                     #region 导出最后一个时间段的数据
-                    if (count > 1)
+                    if (count > 0)
                     {
                         //去均值
                         sumPmtLaserEnergy /= count;
@@ -556,6 +559,7 @@ namespace FluxDataVisual.App
                             {
                                 SumOfPMTWind[t] = new WindSimpleData()
                                 {
+                                    Range = fluxInfo.Wind[t].Range,
                                     WindDirection = float.NaN,
                                     WindSpeed = float.NaN,
                                 };
@@ -569,6 +573,7 @@ namespace FluxDataVisual.App
                                     calWindDir += 360;
                                 SumOfPMTWind[t] = new WindSimpleData()
                                 {
+                                    Range = fluxInfo.Wind[t].Range,
                                     WindDirection = (float)calWindDir,//风向要求大于0
                                     WindSpeed = (float)Math.Sqrt(Math.Pow(sumU[t], 2) + Math.Pow(sumV[t], 2)),
                                 };
@@ -829,7 +834,7 @@ namespace FluxDataVisual.App
 
             if (!_stopLoading)
             {
-                Dispatcher.Invoke(new Action(() =>
+                Dispatcher.BeginInvoke(new Action(() =>
                 {
                     progressBar.Value = 100;
                     progressInfo.Text = string.Format("100%,{0}", k);

@@ -148,7 +148,8 @@ namespace FluxDataVisual.App
                 string fileName = tbxFileName.Text;
                 DateTime dtFrom = dtStartPicker.SelectedDateTime.Value;
                 DateTime dtEnd = dtEndPicker.SelectedDateTime.Value;
-                int range = int.Parse(txbRange.Text);
+                int range;
+                if (!int.TryParse(txbRange.Text, out range)) return;
                 btnExport.Content = "停止";
                 btnSelectFile.IsEnabled = false;
                 dtEndPicker.IsEnabled = false;
