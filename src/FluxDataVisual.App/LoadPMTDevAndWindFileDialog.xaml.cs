@@ -369,7 +369,7 @@ namespace FluxDataVisual.App
             int count = 0;
             try
             {
-                for (DateTime dt = dtBegin; dt <= dtEnd; dt = dt.AddDays(1))
+                for (DateTime dt = dtBegin.Date; dt <= dtEnd; dt = dt.AddDays(1))
                 {
                     string dayFolder = string.Format("{0}\\{1}\\{2}\\{3}",
                         windPath, dt.Date.ToString("yyyy"),
@@ -397,7 +397,9 @@ namespace FluxDataVisual.App
                         string[] substrings = fileInfo.Name.Split('_');
                         string str = substrings[substrings.Length - 1];
                         string str2 = str.Substring(0, str.IndexOf("."));
-                        DateTime realTimeDT = DateTime.ParseExact(str2, "yyyyMMdd HHmmss", System.Globalization.CultureInfo.CurrentCulture);
+                        DateTime realTimeDT;
+                        if (!DateTime.TryParseExact(str2, "yyyyMMdd HHmmss", System.Globalization.CultureInfo.CurrentCulture, System.Globalization.DateTimeStyles.None, out realTimeDT))
+                            continue;
                         if (realTimeDT > dtEnd || realTimeDT < dtBegin.AddHours(-2))
                             continue;
                         //打开实时文件
@@ -412,7 +414,17 @@ namespace FluxDataVisual.App
                             while (!reader.EndOfStream)
                             {
                                 line = reader.ReadLine();
-                                Wind.Data.WindData windData = DecodeContentLine(line, heights, location, dtBegin, dtEnd);
+                                Wind.Data.WindData windData = null;
+                                try
+                                {
+                                    windData = DecodeContentLine(line, heights, location, dtBegin, dtEnd);
+                                }
+                                catch (Exception)
+                                {
+                                    //实时文件仍在写入时，最后一行可能不完整
+                                    if (!reader.EndOfStream)
+                                        throw;
+                                }
                                 if (windData != null)
                                 {
                                     windDatas.Add(windData);
