@@ -250,6 +250,7 @@ namespace FluxDataVisual.App
                                     {
                                         AddMessage("下载被中止，数据没有完全下载！");
                                         DownLoadingResult = DownloadingState.NotCompleted;
+                                        NewProject.EndSaveRawData();
                                         return;
                                     }
 
