@@ -62,8 +62,8 @@ namespace FluxDataVisual.App
         #region 选择界面中的算法列表
         private Algrithm[] NoneDignostic = new Algrithm[]
         {
-            (Algrithm)16384, (Algrithm)32768, (Algrithm)1, (Algrithm)2, (Algrithm)64, (Algrithm)1024, (Algrithm)8,
-            (Algrithm)16, (Algrithm)4, (Algrithm)1048576, (Algrithm)2048, Algrithm.PBL, Algrithm.Cloudbase, Algrithm.AOD,
+            Algrithm.PM2Dot5, Algrithm.Visibility, Algrithm.PR2Quasi, Algrithm.PR2SolarS, Algrithm.ExtDust, Algrithm.ExtSpherical, Algrithm.PM10,
+            Algrithm.ExtAerosol, Algrithm.DPR, Algrithm.TotalPRDerivative, Algrithm.BackScattering, Algrithm.PBL, Algrithm.Cloudbase, Algrithm.AOD,
         };
         #endregion
 
