@@ -63,10 +63,10 @@ namespace FluxDataVisual.App
             InitializeComponent();
             DownLoadingResult = DownloadingState.Idle;
             SetButtonState(DownLoadingResult);
-            Loaded += LoadComponentExDataDialog_Loaded;
+            Loaded += LoadPMTDevAndFluxDevDialog_Loaded;
         }
 
-        void LoadComponentExDataDialog_Loaded(object sender, RoutedEventArgs e)
+        void LoadPMTDevAndFluxDevDialog_Loaded(object sender, RoutedEventArgs e)
         {
             string path = Path.Combine(AppDomain.CurrentDomain.SetupInformation.ApplicationBase,"Project");
             if (!Directory.Exists(path))

@@ -60,7 +60,7 @@ namespace FluxDataVisual.App
             InitializeComponent();
             DownLoadingResult = DownloadingState.Idle;
             SetButtonState(DownLoadingResult);
-            this.Loaded += LoadComponentDataDialog_Loaded;
+            this.Loaded += LoadPMTDevAndWindFileDialog_Loaded;
         }
 
         /// <summary>
@@ -68,7 +68,7 @@ namespace FluxDataVisual.App
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        void LoadComponentDataDialog_Loaded(object sender, RoutedEventArgs e)
+        void LoadPMTDevAndWindFileDialog_Loaded(object sender, RoutedEventArgs e)
         {
             //检查项目目录是否存在
             string defaultProPath = Path.Combine(AppDomain.CurrentDomain.SetupInformation.ApplicationBase, "Project");

@@ -44,13 +44,13 @@ namespace FluxDataVisual.App
             DownLoadingResult = DownloadingState.Idle;
             SetButtonState(DownLoadingResult);
 
-            this.Loaded += new RoutedEventHandler(LoadComponentDataDialog_Loaded);
+            this.Loaded += new RoutedEventHandler(LoadPMTDevAndWindDevDialog_Loaded);
         }
         #region Private
 
 
 
-        private void LoadComponentDataDialog_Loaded(object sender, RoutedEventArgs e)
+        private void LoadPMTDevAndWindDevDialog_Loaded(object sender, RoutedEventArgs e)
         {
             string strPath = System.IO.Path.Combine(AppDomain.CurrentDomain.SetupInformation.ApplicationBase, "Project");
             if (!Directory.Exists(strPath)) Directory.CreateDirectory(strPath);
