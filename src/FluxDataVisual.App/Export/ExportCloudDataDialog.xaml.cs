@@ -173,8 +173,8 @@ namespace FluxDataVisual.App
             if (!int.TryParse(txbRange.Text, out range)) return;
 
             int i;
-            bool flag = int.TryParse(txtTimeResolution.Text, out i);
-            int? timeR = string.IsNullOrEmpty(txtTimeResolution.Text) || flag == false ? (int?)null : i;
+            bool isNumber = int.TryParse(txtTimeResolution.Text, out i);
+            int? timeR = string.IsNullOrEmpty(txtTimeResolution.Text) || isNumber == false ? (int?)null : i;
 
             btnExport.Content = "停止";
             btnSelectFile.IsEnabled = false;
@@ -315,11 +315,11 @@ namespace FluxDataVisual.App
                             DSP.DataProcesser.C0(ExtinctionCoefficientMethod, ParticulateMatterMethod, sumA, sumB, timeResolution, numberOfPhoton, sumPmtLaserEnergy,
                                 0, 90, sumTemp, sumBar, sumHum, algParams, ref pmCurrentTime, true, AtmoTransMode.E0L, 3000, 0.25f, 0.06f);
 
-                            float[] inout1 = new float[info.Wind.Length];
-                            float[] inout2 = new float[info.Wind.Length];
+                            float[] flxPM10 = new float[info.Wind.Length];
+                            float[] flxPM2dot5 = new float[info.Wind.Length];
 
-                            float total1 = float.NaN;
-                            float total2 = float.NaN;
+                            float resFlxPM10 = float.NaN;
+                            float resFlxPM2dot5 = float.NaN;
 
                             //计算该时段通量、风速和风向的均值
                             for (int t = 0; t < SumOfPMTWind.Length; t++)
@@ -350,8 +350,8 @@ namespace FluxDataVisual.App
                                 }
                             }
 
-                            Flux.DSP.FLXDSP.ComputeFluxInout(pmCurrentTime.PM10, timeResolution, SumOfPMTWind, info.SideAngle, inout1, out total1);
-                            Flux.DSP.FLXDSP.ComputeFluxInout(pmCurrentTime.PM2Dot5, info.PMTResolution, SumOfPMTWind, info.SideAngle, inout2, out total2);
+                            Flux.DSP.FLXDSP.ComputeFluxInout(pmCurrentTime.PM10, timeResolution, SumOfPMTWind, info.SideAngle, flxPM10, out resFlxPM10);
+                            Flux.DSP.FLXDSP.ComputeFluxInout(pmCurrentTime.PM2Dot5, info.PMTResolution, SumOfPMTWind, info.SideAngle, flxPM2dot5, out resFlxPM2dot5);
                             if (_isExportFlux)
                             {
                                 if (_isIntegral)
@@ -364,27 +364,27 @@ namespace FluxDataVisual.App
                                             sw.WriteLine("时间,PM2.5传输总通量,PM10传输总通量");
                                         }
                                     }
-                                    ExportFunc.OutputFluxDataWithIntegralMode(filePath, range, fromTime, total1, inout1, total2, inout2);
+                                    ExportFunc.OutputFluxDataWithIntegralMode(filePath, range, fromTime, resFlxPM10, flxPM10, resFlxPM2dot5, flxPM2dot5);
                                 }
                                 else
                                 {
-                                    var filePath_1 = string.Format(@"{0}\PM25通量_{2}Min_{1}.csv", fileName, start.ToString("yyyyMMdd"), timeR.Value);
-                                    var filePath_2 = string.Format(@"{0}\PM10通量_{2}Min_{1}.csv", fileName, start.ToString("yyyyMMdd"), timeR.Value);
+                                    var pm2dot5FilePath = string.Format(@"{0}\PM25通量_{2}Min_{1}.csv", fileName, start.ToString("yyyyMMdd"), timeR.Value);
+                                    var pm10FilePath = string.Format(@"{0}\PM10通量_{2}Min_{1}.csv", fileName, start.ToString("yyyyMMdd"), timeR.Value);
                                     if (isFirstTime)
                                     {
                                         string head = string.Format("时间/高度(m),{0}",
                                             string.Join(",", from d in info.Wind select d.Range));
-                                        using (StreamWriter sw = new StreamWriter(filePath_1, false, Encoding.GetEncoding("GB2312")))
+                                        using (StreamWriter sw = new StreamWriter(pm2dot5FilePath, false, Encoding.GetEncoding("GB2312")))
                                         {
                                             sw.WriteLine(head);
                                         }
-                                        using (StreamWriter sw = new StreamWriter(filePath_2, false, Encoding.GetEncoding("GB2312")))
+                                        using (StreamWriter sw = new StreamWriter(pm10FilePath, false, Encoding.GetEncoding("GB2312")))
                                         {
                                             sw.WriteLine(head);
                                         }
                                     }
-                                    ExportFunc.OutputFluxData(filePath_1, fromTime, inout2);
-                                    ExportFunc.OutputFluxData(filePath_2, fromTime, inout1);
+                                    ExportFunc.OutputFluxData(pm2dot5FilePath, fromTime, flxPM2dot5);
+                                    ExportFunc.OutputFluxData(pm10FilePath, fromTime, flxPM10);
                                 }
                             }
 
@@ -438,22 +438,22 @@ namespace FluxDataVisual.App
 
                             if (_isExportWind)
                             {
-                                var filePath_1 = string.Format(@"{0}\风向_{2}Min_{1}.csv", fileName, start.ToString("yyyyMMdd"), timeR.Value);
-                                var filePath_2 = string.Format(@"{0}\风速_{2}Min_{1}.csv", fileName, start.ToString("yyyyMMdd"), timeR.Value);
+                                var directionFilePath = string.Format(@"{0}\风向_{2}Min_{1}.csv", fileName, start.ToString("yyyyMMdd"), timeR.Value);
+                                var speedFilePath = string.Format(@"{0}\风速_{2}Min_{1}.csv", fileName, start.ToString("yyyyMMdd"), timeR.Value);
                                 if (isFirstTime)
                                 {
                                     string head = string.Format("时间/高度(m),{0}",
                                         string.Join(",", from d in info.Wind select d.Range));
-                                    using (StreamWriter sw = new StreamWriter(filePath_1, false, Encoding.GetEncoding("GB2312")))
+                                    using (StreamWriter sw = new StreamWriter(directionFilePath, false, Encoding.GetEncoding("GB2312")))
                                     {
                                         sw.WriteLine(head);
                                     }
-                                    using (StreamWriter sw = new StreamWriter(filePath_2, false, Encoding.GetEncoding("GB2312")))
+                                    using (StreamWriter sw = new StreamWriter(speedFilePath, false, Encoding.GetEncoding("GB2312")))
                                     {
                                         sw.WriteLine(head);
                                     }
                                 }
-                                ExportFunc.OutputWindData(filePath_1, filePath_2, fromTime, SumOfPMTWind);
+                                ExportFunc.OutputWindData(directionFilePath, speedFilePath, fromTime, SumOfPMTWind);
                             }
                             #endregion
 
@@ -546,11 +546,11 @@ namespace FluxDataVisual.App
                         DSP.DataProcesser.C0(ExtinctionCoefficientMethod, ParticulateMatterMethod, sumA, sumB, timeResolution, numberOfPhoton, sumPmtLaserEnergy,
                             0, 90, sumTemp, sumBar, sumHum, algParams, ref pmCurrentTime, true, AtmoTransMode.E0L, 3000, 0.25f, 0.06f);
 
-                        float[] inout1 = new float[fluxInfo.Wind.Length];
-                        float[] inout2 = new float[fluxInfo.Wind.Length];
+                        float[] flxPM10 = new float[fluxInfo.Wind.Length];
+                        float[] flxPM2dot5 = new float[fluxInfo.Wind.Length];
 
-                        float total1 = float.NaN;
-                        float total2 = float.NaN;
+                        float resFlxPM10 = float.NaN;
+                        float resFlxPM2dot5 = float.NaN;
 
                         //计算该时段通量、风速和风向的均值
                         for (int t = 0; t < SumOfPMTWind.Length; t++)
@@ -580,8 +580,8 @@ namespace FluxDataVisual.App
                             }
                         }
 
-                        Flux.DSP.FLXDSP.ComputeFluxInout(pmCurrentTime.PM10, fluxInfo.PMTResolution, SumOfPMTWind, fluxInfo.SideAngle, inout1, out total1);
-                        Flux.DSP.FLXDSP.ComputeFluxInout(pmCurrentTime.PM2Dot5, fluxInfo.PMTResolution, SumOfPMTWind, fluxInfo.SideAngle, inout2, out total2);
+                        Flux.DSP.FLXDSP.ComputeFluxInout(pmCurrentTime.PM10, fluxInfo.PMTResolution, SumOfPMTWind, fluxInfo.SideAngle, flxPM10, out resFlxPM10);
+                        Flux.DSP.FLXDSP.ComputeFluxInout(pmCurrentTime.PM2Dot5, fluxInfo.PMTResolution, SumOfPMTWind, fluxInfo.SideAngle, flxPM2dot5, out resFlxPM2dot5);
                         if (_isExportFlux)
                         {
                             if (_isIntegral)
@@ -594,27 +594,27 @@ namespace FluxDataVisual.App
                                         sw.WriteLine("时间,PM2.5传输总通量,PM10传输总通量");
                                     }
                                 }
-                                ExportFunc.OutputFluxDataWithIntegralMode(filePath, range, fromTime, total1, inout1, total2, inout2);
+                                ExportFunc.OutputFluxDataWithIntegralMode(filePath, range, fromTime, resFlxPM10, flxPM10, resFlxPM2dot5, flxPM2dot5);
                             }
                             else
                             {
-                                var filePath_1 = string.Format(@"{0}\PM25通量_{2}Min_{1}.csv", fileName, start.ToString("yyyyMMdd"), timeR.Value);
-                                var filePath_2 = string.Format(@"{0}\PM10通量_{2}Min_{1}.csv", fileName, start.ToString("yyyyMMdd"), timeR.Value);
+                                var pm2dot5FilePath = string.Format(@"{0}\PM25通量_{2}Min_{1}.csv", fileName, start.ToString("yyyyMMdd"), timeR.Value);
+                                var pm10FilePath = string.Format(@"{0}\PM10通量_{2}Min_{1}.csv", fileName, start.ToString("yyyyMMdd"), timeR.Value);
                                 if (isFirstTime)
                                 {
                                     string head = string.Format("时间/高度(m),{0}",
                                         string.Join(",", from d in fluxInfo.Wind select d.Range));
-                                    using (StreamWriter sw = new StreamWriter(filePath_1, false, Encoding.GetEncoding("GB2312")))
+                                    using (StreamWriter sw = new StreamWriter(pm2dot5FilePath, false, Encoding.GetEncoding("GB2312")))
                                     {
                                         sw.WriteLine(head);
                                     }
-                                    using (StreamWriter sw = new StreamWriter(filePath_2, false, Encoding.GetEncoding("GB2312")))
+                                    using (StreamWriter sw = new StreamWriter(pm10FilePath, false, Encoding.GetEncoding("GB2312")))
                                     {
                                         sw.WriteLine(head);
                                     }
                                 }
-                                ExportFunc.OutputFluxData(filePath_1, fromTime, inout2);
-                                ExportFunc.OutputFluxData(filePath_2, fromTime, inout1);
+                                ExportFunc.OutputFluxData(pm2dot5FilePath, fromTime, flxPM2dot5);
+                                ExportFunc.OutputFluxData(pm10FilePath, fromTime, flxPM10);
                             }
                         }
 
@@ -668,22 +668,22 @@ namespace FluxDataVisual.App
 
                         if (_isExportWind)
                         {
-                            var filePath_1 = string.Format(@"{0}\风向_{2}Min_{1}.csv", fileName, start.ToString("yyyyMMdd"), timeR.Value);
-                            var filePath_2 = string.Format(@"{0}\风速_{2}Min_{1}.csv", fileName, start.ToString("yyyyMMdd"), timeR.Value);
+                            var directionFilePath = string.Format(@"{0}\风向_{2}Min_{1}.csv", fileName, start.ToString("yyyyMMdd"), timeR.Value);
+                            var speedFilePath = string.Format(@"{0}\风速_{2}Min_{1}.csv", fileName, start.ToString("yyyyMMdd"), timeR.Value);
                             if (isFirstTime)
                             {
                                 string head = string.Format("时间/高度(m),{0}",
                                     string.Join(",", from d in fluxInfo.Wind select d.Range));
-                                using (StreamWriter sw = new StreamWriter(filePath_1, false, Encoding.GetEncoding("GB2312")))
+                                using (StreamWriter sw = new StreamWriter(directionFilePath, false, Encoding.GetEncoding("GB2312")))
                                 {
                                     sw.WriteLine(head);
                                 }
-                                using (StreamWriter sw = new StreamWriter(filePath_2, false, Encoding.GetEncoding("GB2312")))
+                                using (StreamWriter sw = new StreamWriter(speedFilePath, false, Encoding.GetEncoding("GB2312")))
                                 {
                                     sw.WriteLine(head);
                                 }
                             }
-                            ExportFunc.OutputWindData(filePath_1, filePath_2, fromTime, SumOfPMTWind);
+                            ExportFunc.OutputWindData(directionFilePath, speedFilePath, fromTime, SumOfPMTWind);
                         }
                     }
                     #endregion
@@ -708,15 +708,15 @@ namespace FluxDataVisual.App
                         DSP.DataProcesser.C0(ExtinctionCoefficientMethod, ParticulateMatterMethod, arrA, arrB, info.PMTResolution, info.PMTNumberOfPhoton, info.PMTLaserEnergy,
                             0, 90, raw.Temperature, raw.BAR, raw.Humidity, algParams, ref pmCurrentTime, true, AtmoTransMode.E0L, 3000, 0.25f, 0.06f);
 
-                        float[] inout1 = new float[info.Wind.Length];
-                        float[] inout2 = new float[info.Wind.Length];
+                        float[] flxPM10 = new float[info.Wind.Length];
+                        float[] flxPM2dot5 = new float[info.Wind.Length];
 
-                        float total1 = float.NaN;
-                        float total2 = float.NaN;
+                        float resFlxPM10 = float.NaN;
+                        float resFlxPM2dot5 = float.NaN;
 
                         //计算通量数据
-                        Flux.DSP.FLXDSP.ComputeFluxInout(pmCurrentTime.PM10, info.PMTResolution, info.Wind, info.SideAngle, inout1, out total1);
-                        Flux.DSP.FLXDSP.ComputeFluxInout(pmCurrentTime.PM2Dot5, info.PMTResolution, info.Wind, info.SideAngle, inout2, out total2);
+                        Flux.DSP.FLXDSP.ComputeFluxInout(pmCurrentTime.PM10, info.PMTResolution, info.Wind, info.SideAngle, flxPM10, out resFlxPM10);
+                        Flux.DSP.FLXDSP.ComputeFluxInout(pmCurrentTime.PM2Dot5, info.PMTResolution, info.Wind, info.SideAngle, flxPM2dot5, out resFlxPM2dot5);
                         if (_isExportFlux)
                         {
                             if (_isIntegral)
@@ -729,27 +729,27 @@ namespace FluxDataVisual.App
                                         sw.WriteLine("时间,PM2.5传输总通量,PM10传输总通量");
                                     }
                                 }
-                                ExportFunc.OutputFluxDataWithIntegralMode(filePath, range, info.AcquiredAt, total1, inout1, total2, inout2);
+                                ExportFunc.OutputFluxDataWithIntegralMode(filePath, range, info.AcquiredAt, resFlxPM10, flxPM10, resFlxPM2dot5, flxPM2dot5);
                             }
                             else
                             {
-                                var filePath_1 = string.Format(@"{0}\PM25通量_{1}.csv", fileName, start.ToString("yyyyMMdd"));
-                                var filePath_2 = string.Format(@"{0}\PM10通量_{1}.csv", fileName, start.ToString("yyyyMMdd"));
+                                var pm2dot5FilePath = string.Format(@"{0}\PM25通量_{1}.csv", fileName, start.ToString("yyyyMMdd"));
+                                var pm10FilePath = string.Format(@"{0}\PM10通量_{1}.csv", fileName, start.ToString("yyyyMMdd"));
                                 if (isFirstTime)
                                 {
                                     string head = string.Format("时间/高度(m),{0}",
                                         string.Join(",", from d in info.Wind select d.Range));
-                                    using (StreamWriter sw = new StreamWriter(filePath_1, false, Encoding.GetEncoding("GB2312")))
+                                    using (StreamWriter sw = new StreamWriter(pm2dot5FilePath, false, Encoding.GetEncoding("GB2312")))
                                     {
                                         sw.WriteLine(head);
                                     }
-                                    using (StreamWriter sw = new StreamWriter(filePath_2, false, Encoding.GetEncoding("GB2312")))
+                                    using (StreamWriter sw = new StreamWriter(pm10FilePath, false, Encoding.GetEncoding("GB2312")))
                                     {
                                         sw.WriteLine(head);
                                     }
                                 }
-                                ExportFunc.OutputFluxData(filePath_1, info.AcquiredAt, inout2);
-                                ExportFunc.OutputFluxData(filePath_2, info.AcquiredAt, inout1);
+                                ExportFunc.OutputFluxData(pm2dot5FilePath, info.AcquiredAt, flxPM2dot5);
+                                ExportFunc.OutputFluxData(pm10FilePath, info.AcquiredAt, flxPM10);
                             }
                         }
 
@@ -802,22 +802,22 @@ namespace FluxDataVisual.App
 
                         if (_isExportWind)
                         {
-                            var filePath_1 = string.Format(@"{0}\风向_{1}.csv", fileName, start.ToString("yyyyMMdd"));
-                            var filePath_2 = string.Format(@"{0}\风速_{1}.csv", fileName, start.ToString("yyyyMMdd"));
+                            var directionFilePath = string.Format(@"{0}\风向_{1}.csv", fileName, start.ToString("yyyyMMdd"));
+                            var speedFilePath = string.Format(@"{0}\风速_{1}.csv", fileName, start.ToString("yyyyMMdd"));
                             if (isFirstTime == true)
                             {
                                 string head = string.Format("时间/高度(m),{0}",
                                     string.Join(",", from d in info.Wind select d.Range));
-                                using (StreamWriter sw = new StreamWriter(filePath_1, false, Encoding.GetEncoding("GB2312")))
+                                using (StreamWriter sw = new StreamWriter(directionFilePath, false, Encoding.GetEncoding("GB2312")))
                                 {
                                     sw.WriteLine(head);
                                 }
-                                using (StreamWriter sw = new StreamWriter(filePath_2, false, Encoding.GetEncoding("GB2312")))
+                                using (StreamWriter sw = new StreamWriter(speedFilePath, false, Encoding.GetEncoding("GB2312")))
                                 {
                                     sw.WriteLine(head);
                                 }
                             }
-                            ExportFunc.OutputWindData(filePath_1, filePath_2, info.AcquiredAt, info.Wind);
+                            ExportFunc.OutputWindData(directionFilePath, speedFilePath, info.AcquiredAt, info.Wind);
                         }
 
                         //界面输出百分比

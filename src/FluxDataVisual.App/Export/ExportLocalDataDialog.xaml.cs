@@ -215,12 +215,12 @@ namespace FluxDataVisual.App
                                         rexData.PMTResolution, rexData.PMTNumberOfPhoton, rexData.PMTLaserEnergy, 0,
                                         90, raw.Temperature, raw.BAR, raw.Humidity, param, ref ret, true);
                     //计算通量
-                    float[] fluxInTop = new float[rexData.Wind.Length];
-                    float[] fluxInBot = new float[rexData.Wind.Length];
-                    float bottomFlux = float.NaN;
-                    float topFlux = float.NaN;
-                    FLXDSP.ComputeFluxInout(ret.PM10, rexData.PMTResolution, rexData.Wind, rexData.SideAngle, fluxInBot, out bottomFlux);
-                    FLXDSP.ComputeFluxInout(ret.PM2Dot5, rexData.PMTResolution, rexData.Wind, rexData.SideAngle, fluxInTop, out topFlux);
+                    float[] flxPM2dot5 = new float[rexData.Wind.Length];
+                    float[] flxPM10 = new float[rexData.Wind.Length];
+                    float resFlxPM10 = float.NaN;
+                    float resFlxPM2dot5 = float.NaN;
+                    FLXDSP.ComputeFluxInout(ret.PM10, rexData.PMTResolution, rexData.Wind, rexData.SideAngle, flxPM10, out resFlxPM10);
+                    FLXDSP.ComputeFluxInout(ret.PM2Dot5, rexData.PMTResolution, rexData.Wind, rexData.SideAngle, flxPM2dot5, out resFlxPM2dot5);
                     if (_isExportFlux)
                     {
                         if (_isIntegral)
@@ -233,26 +233,26 @@ namespace FluxDataVisual.App
                                     w.WriteLine(string.Format("时间,PM2.5传输总通量,PM10传输总通量"));
                                 }
                             }
-                            ExportFunc.OutputFluxDataWithIntegralMode(totalfileName, range, rexData.AcquiredAt, bottomFlux, fluxInBot, topFlux, fluxInTop);
+                            ExportFunc.OutputFluxDataWithIntegralMode(totalfileName, range, rexData.AcquiredAt, resFlxPM10, flxPM10, resFlxPM2dot5, flxPM2dot5);
                         }
                         else
                         {
-                            var bottomFluxfileName = string.Format("{0}\\PM25通量_{1}.csv", fileName, tempTime.ToString("yyyyMMdd"));
-                            var topFluxfileName = string.Format("{0}\\PM10通量_{1}.csv", fileName, tempTime.ToString("yyyyMMdd"));
+                            var pm2dot5FluxfileName = string.Format("{0}\\PM25通量_{1}.csv", fileName, tempTime.ToString("yyyyMMdd"));
+                            var pm10FluxfileName = string.Format("{0}\\PM10通量_{1}.csv", fileName, tempTime.ToString("yyyyMMdd"));
                             if (isFirstLoop)
                             {
                                 string topLine = string.Format("时间/高度(m),{0}", string.Join(",", rexData.Wind.Select(d => d.Range)));
-                                using (StreamWriter w = new StreamWriter(bottomFluxfileName, false, Encoding.GetEncoding("GB2312")))
+                                using (StreamWriter w = new StreamWriter(pm2dot5FluxfileName, false, Encoding.GetEncoding("GB2312")))
                                 {
                                     w.WriteLine(topLine);
                                 }
-                                using (StreamWriter w = new StreamWriter(topFluxfileName, false, Encoding.GetEncoding("GB2312")))
+                                using (StreamWriter w = new StreamWriter(pm10FluxfileName, false, Encoding.GetEncoding("GB2312")))
                                 {
                                     w.WriteLine(topLine);
                                 }
                             }
-                            ExportFunc.OutputFluxData(bottomFluxfileName, rexData.AcquiredAt, fluxInTop);
-                            ExportFunc.OutputFluxData(topFluxfileName, rexData.AcquiredAt, fluxInBot);
+                            ExportFunc.OutputFluxData(pm2dot5FluxfileName, rexData.AcquiredAt, flxPM2dot5);
+                            ExportFunc.OutputFluxData(pm10FluxfileName, rexData.AcquiredAt, flxPM10);
                         }
                     }
                     if (_isExportPMT)
