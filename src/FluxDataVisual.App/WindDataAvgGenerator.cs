@@ -126,7 +126,7 @@ namespace FluxDataVisual.App
                     int len = _levelCount;
                     if (_windData == null || _windData.Length != len)
                         _windData = new WindSimpleData[len];
-                    float directi, speed;
+                    float direction, speed;
                     double fx, fy;
                     for (int i = 0; i < len; i++)
                     {
@@ -134,20 +134,20 @@ namespace FluxDataVisual.App
                         {
                             fx = _fxData[i] / _avgTimes[i];
                             fy = _fyData[i] / _avgTimes[i];
-                            directi = (float)(Math.Atan2(fx, fy) * 180.0 / Math.PI);
-                            if (directi < 0)
-                                directi += 360;
+                            direction = (float)(Math.Atan2(fx, fy) * 180.0 / Math.PI);
+                            if (direction < 0)
+                                direction += 360;
                             speed = (float)Math.Sqrt(Math.Pow(fx, 2) + Math.Pow(fy, 2));
                         }
                         else
                         {
-                            directi = float.NaN;
+                            direction = float.NaN;
                             speed = float.NaN;
                         }
                         if (_windData[i] == null)
                             _windData[i] = new WindSimpleData();
                         _windData[i].Range = _height[i];
-                        _windData[i].WindDirection = directi;
+                        _windData[i].WindDirection = direction;
                         _windData[i].WindSpeed = speed;
                     }
                 }
