@@ -44,7 +44,7 @@ namespace FluxDataVisual.App
                     string fileNameFinal = string.Empty;
                     if (timeR != null)
                     {
-                        fileNameFinal = string.Format("{0}\\{1}_{3}Min_{2}.csv", fileName, algorithmName, acquiredAt.ToString("yyyyMMdd"),(int)timeR);
+                        fileNameFinal = string.Format("{0}\\{1}_{3}Min_{2}.csv", fileName, algorithmName, acquiredAt.ToString("yyyyMMdd"),timeR);
                     }
                     else
                     {

@@ -493,7 +493,7 @@ namespace FluxDataVisual.App
 
                 for (int i = 0; i < pmtDatas.Count; i++)
                 {
-                    FluxRawData fluxData = new FluxRawData() { AcquiredAt = pmtDatas[i].AcquiredAt, BAR = pmtDatas[i].AtomPressure, Humidity = (float)pmtDatas[i].Humidity, Temperature = (float)pmtDatas[i].Temperature, SideAngle = 45, DevHumidity = (float)pmtDatas[i].InnerHumidity, DevTemperature = (float)pmtDatas[i].InnerTemperature, LaserTemperature = (float)pmtDatas[i].LaserTemperature, Location = pmtDatas[i].Location };
+                    FluxRawData fluxData = new FluxRawData() { AcquiredAt = pmtDatas[i].AcquiredAt, BAR = pmtDatas[i].AtomPressure, Humidity = pmtDatas[i].Humidity, Temperature = pmtDatas[i].Temperature, SideAngle = 45, DevHumidity = pmtDatas[i].InnerHumidity, DevTemperature = pmtDatas[i].InnerTemperature, LaserTemperature = pmtDatas[i].LaserTemperature, Location = pmtDatas[i].Location };
                     fluxData.AerosolData = new AerosolPartData() { A = Helper.ToBinary(pmtDatas[i].A), B = Helper.ToBinary(pmtDatas[i].B), NumberOfPhoton = pmtDatas[i].NumberOfPhoton, Energy = pmtDatas[i].Energy, Resolution = pmtDatas[i].Resolution };
 
                     
@@ -613,7 +613,7 @@ namespace FluxDataVisual.App
             }
 
             // The Raw Data from lidar
-            float c1 = detectorFreqResolution * 0.150f / ((float)photon * spatialResolution);
+            float c1 = detectorFreqResolution * 0.150f / (photon * spatialResolution);
 
             for (int i = 0; i < rawA.Length; i++)
             {

@@ -661,8 +661,8 @@ namespace FluxDataVisual.App
             float para = detectorFreqResolution * 0.15f / (photon * spatialResolution);
             for (int i = 0; i < rawA.Length; i++)
             {
-                correctedA[i] = (int)((float)rawA[i] / (1.0f - rawA[i] * para));
-                correctedB[i] = (int)((float)rawB[i] / (1.0f - rawB[i] * para));
+                correctedA[i] = (int)(rawA[i] / (1.0f - rawA[i] * para));
+                correctedB[i] = (int)(rawB[i] / (1.0f - rawB[i] * para));
             }
         }
         #endregion
